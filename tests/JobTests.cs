@@ -3,7 +3,6 @@
  * with other settings added through Product.Parse. Each test removes what it made.
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -58,12 +57,12 @@ public class JobTests
         }
     }
 
-    // A copy of one of Windows' own programs, started from folder.
-    private static Process StartCopy(string program, string folder, string name, string args)
+    // A copy of Windows' ping, started from folder under the given name; it runs for 30 seconds.
+    private static Process StartPing(string folder, string name)
     {
         string exe = Path.Combine(folder, name);
-        File.Copy(Path.Combine(Environment.SystemDirectory, program), exe);
-        return Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true });
+        File.Copy(Path.Combine(Environment.SystemDirectory, "ping.exe"), exe);
+        return Process.Start(new ProcessStartInfo(exe, "-n 30 127.0.0.1") { UseShellExecute = false, CreateNoWindow = true });
     }
 
     [Fact]
@@ -131,8 +130,8 @@ public class JobTests
     {
         Product product = Example("CloseFirst = first.exe");
         string dir = NewDir();
-        Process first = StartCopy("ping.exe", dir, "first.exe", "-n 30 127.0.0.1");
-        Process other = StartCopy("ping.exe", dir, "other.exe", "-n 30 127.0.0.1");
+        Process first = StartPing(dir, "first.exe");
+        Process other = StartPing(dir, "other.exe");
         try
         {
             Engine engine = new Engine(product) { CloseWaitMs = 2000 };
@@ -154,8 +153,8 @@ public class JobTests
     {
         Product product = Product.Load();
         string dir = NewDir();
-        Process app = StartCopy("ping.exe", dir, "app.exe", "-n 30 127.0.0.1");
-        Process uninstaller = StartCopy("ping.exe", dir, product.UninstallerName, "-n 30 127.0.0.1");
+        Process app = StartPing(dir, "app.exe");
+        Process uninstaller = StartPing(dir, product.UninstallerName);
         try
         {
             Engine engine = new Engine(product);
