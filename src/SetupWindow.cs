@@ -562,10 +562,11 @@ namespace Versus.Setup
             string userDir = product.PerUserDir();
             if (userDir != null) open.AddRange(engine.Running(userDir, true));
             Button install = Find<Button>("InstallButton");
+            // Only the count is used, so the process handles are released on every click; nothing
+            // is closed at this step.
+            foreach (Process p in open) p.Dispose();
             if (open.Count > 0 && Find<TextBlock>("RunningText").Visibility != Visibility.Visible)
             {
-                // Only the process handles are released here; nothing is closed at this step.
-                foreach (Process p in open) p.Dispose();
                 // The wording depends on whether an installed version is found right now.
                 Find<TextBlock>("RunningText").Text = product.Name + " is open. Setup will close it before " + (product.InstalledVersion() != null ? "updating." : "installing.");
                 Find<TextBlock>("RunningText").Visibility = Visibility.Visible;
