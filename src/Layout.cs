@@ -6,8 +6,6 @@
  * panel sits in row 0 over the art, and the title bar is declared last so it draws above whichever
  * page is visible.
  */
-using System;
-
 namespace Versus.Setup {
     /// <summary>
     /// Static holder with no state; its only member is the markup constant. Because that member is
