@@ -8,6 +8,7 @@
  * the same pages off screen and saves each as a PNG.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,7 +19,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Markup;
-using System.Windows.Media.Animation;
 
 namespace Versus.Setup
 {
@@ -48,7 +48,7 @@ namespace Versus.Setup
         /// <summary>
         /// The parsed XAML tree; every control is reached through Find by its x:Name.
         /// </summary>
-        private readonly System.Windows.FrameworkElement root;
+        private readonly FrameworkElement root;
         /// <summary>
         /// True from the start of Run until its completion callback runs on the UI thread; while
         /// set, new starts return early and Closing is cancelled.
@@ -68,8 +68,8 @@ namespace Versus.Setup
         /// Holds the five full-window pages that Show switches between. The artwork, options panel
         /// and title bar are not in it, so page changes leave them alone.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<string, System.Windows.FrameworkElement> pages =
-            new System.Collections.Generic.Dictionary<string, System.Windows.FrameworkElement>();
+        private readonly Dictionary<string, FrameworkElement> pages =
+            new Dictionary<string, FrameworkElement>();
 
         /// <summary>
         /// Steps must stay in this order: resources before parsing, parsing before the Find
@@ -673,7 +673,7 @@ namespace Versus.Setup
                 last = fraction;
                 // BeginInvoke queues the update without blocking the worker, and queued updates
                 // run in the order they were posted.
-                Dispatcher.BeginInvoke((Action)(() => SetProgress(fraction, status)));
+                Dispatcher.BeginInvoke(() => SetProgress(fraction, status));
             };
             new Thread(() =>
             {
@@ -684,7 +684,7 @@ namespace Versus.Setup
                 catch (Exception ex) { failure = ex; }
                 // Posted after all progress updates, so they run before the page changes and leave
                 // the final page as it is.
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     busy = false;
                     Find<Button>("CloseButton").IsEnabled = true;
@@ -701,7 +701,7 @@ namespace Versus.Setup
                         Show("Failed");
                         Find<Button>("RetryButton").Focus();
                     }
-                }));
+                });
             }) { IsBackground = true }.Start();
         }
 
