@@ -15,7 +15,7 @@ namespace Versus.Setup;
 
 // setup.ini: "key = value" lines; blank lines and lines starting with '#' are skipped.
 //   Scope         "machine" (HKLM) or anything else for the current user only.
-//   RestorePoint  "1" to create a System Restore point before removing a machine-wide
+//   RestorePoint  "1" to create a System Restore point before a machine-wide
 //                 install. Off by default. Ignored for per-user installs.
 internal sealed class Product
 {
